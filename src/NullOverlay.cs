@@ -192,7 +192,12 @@ namespace ObtaDor
         {
             try
             {
-                LogFileHasChanged(configFile);
+                // Only the user's own file is watched for changes: the built-in one would log an
+                // event on every read, as the two files take turns in the one setting.
+                if (configFile == GetPersonalConfigPath())
+                {
+                    LogFileHasChanged(configFile);
+                }
                 doc.Load(configFile);
                 // grab the root node - if the node has a version number besides null then
                 // we know the format of the file to use - basically, just hacking in version numbering

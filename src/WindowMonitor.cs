@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using VelleVioBase;
+using SMARTInkBase;
 using ObtaDor.Events;
 
 namespace ObtaDor
@@ -616,7 +616,7 @@ namespace ObtaDor
 
             lock (_stateUpdateLock)
             {
-                foreach (var state in _currentWindowList.Where(x => (x.CurrentEvaluationState & WindowEvaluationState.Accepted) > 0))
+                foreach (var state in _currentWindowList.Where(x => (x.PreviousEvaluationState & WindowEvaluationState.Accepted) > 0))
                 {
                     WindowState wnd = null;
 
