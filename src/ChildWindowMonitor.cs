@@ -101,7 +101,7 @@ namespace ObtaDor
         public List<int> ChildWindows { get { return _childWindows; } }
 
         List<int> _childWindows = new List<int>();
-        // There are windows in this list that have been created and hidden even before any of our code ran.
+        // The windows in this list have been created and hidden even before any of our code ran.
         // These windows must be ignored for callback purposes, but we track them internally so that when they get shown as child windows, we can update our list
         // and not (incorrectly) callback to the client as the window having been added.
         private List<int> _hiddenChildWindows = new List<int>();
@@ -112,6 +112,8 @@ namespace ObtaDor
         {
             _hWnd = hWnd;
             _handler = handler;
+            // Only the windows hidden now, before monitoring begins, are tracked as hidden.
+            _hiddenChildWindows = NativeInteropHelpers.GetHiddenChildWindows(new System.IntPtr(hWnd));
             UpdateWindowList();
         }
         public ChildWindowState(int hWnd)
@@ -128,7 +130,7 @@ namespace ObtaDor
         }
 
         /// <summary>
-        /// Both stored lists are compared against the fresh scans before they are replaced at the
+        /// Both stored lists are compared against the fresh scans before they are updated at the
         /// end. Replacing them first would leave nothing to compare, and no changes would be
         /// reported.
         /// </summary>
@@ -148,11 +150,13 @@ namespace ObtaDor
 
             foreach (int cw in currentWindows)
                 // A window, which we were not previously tracking, is now one of the child windows.
-                if (!_childWindows.Contains(cw) && _handler != null)
+                if (!_childWindows.Contains(cw) && !_hiddenChildWindows.Contains(cw) && _handler != null)
                     _handler(_hWnd, cw, ChildWindowStateChangeType.ChildWindowAdded);
 
             _childWindows = currentWindows;
-            _hiddenChildWindows = currentHiddenWindows;
+            // A window leaves the hidden list once shown or gone, so a child hidden later is
+            // reported added again when it is shown.
+            _hiddenChildWindows = currentHiddenWindows.Intersect(_hiddenChildWindows).ToList();
         }
 
         public override bool Equals(object obj)

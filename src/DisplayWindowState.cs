@@ -70,7 +70,7 @@ namespace ObtaDor
 
     #region Private members
     private string _displayId = "";
-    private IntPtr? _tempForegroundWindow = System.IntPtr.Zero;
+    private IntPtr? _tempForegroundWindow = null;
     private IntPtr _foregroundWindow = System.IntPtr.Zero;
     private IntPtr _nonInkForegroundWindow = System.IntPtr.Zero;
     private IntPtr? _fullScreenToolWindow = null;

@@ -193,6 +193,7 @@ namespace ObtaDor
             if (_instance != null)
             {
                 ret = _instance.ShutdownInternal();
+                MouseHook.GlobalMouseDown -= _instance.MouseHook_GlobalMouseDown;
                 // Cleared even if the loop did not finish in time, so the next GetInstance builds
                 // a fresh monitor.
                 _instance = null;
@@ -393,12 +394,23 @@ namespace ObtaDor
             _notifier.AddSubscriber(hWnd, handler);
 
             WindowState wnd = null;
+            WindowPositionEventArgs args = null;
 
-            if (_windowStateMap.TryGetValue(hWnd, out wnd))
+            // The monitor thread fills the map under this lock. The handler is called after it is
+            // released, so subscriber code never runs inside it.
+            lock (_stateUpdateLock)
+            {
+                if (_windowStateMap.TryGetValue(hWnd, out wnd))
+                {
+                    args = wnd.CreatePositionEventArgs(true);
+                }
+            }
+
+            if (args != null)
             {
                 // Sends the last known position at once, flagged true, so a new subscriber does
                 // not wait for the next pass.
-                _notifier.UpdatePosition(wnd.HWND, wnd.CreatePositionEventArgs(true));
+                _notifier.UpdatePosition(hWnd, args);
             }
         }
 
@@ -704,12 +716,14 @@ namespace ObtaDor
 
                 DisplayWindowState disp = null;
 
-                // Reads the display map without its lock. It relies on running on the main thread,
-                // like the notify steps.
-                if (!_displayWindowStateMap.TryGetValue(displayId, out disp))
+                // Locked because the monitor thread changes the map in UpdateSpecialWindowState.
+                lock (_displayWindowStateMap)
                 {
-                    disp = new DisplayWindowState(displayId);
-                    _displayWindowStateMap[displayId] = disp;
+                    if (!_displayWindowStateMap.TryGetValue(displayId, out disp))
+                    {
+                        disp = new DisplayWindowState(displayId);
+                        _displayWindowStateMap[displayId] = disp;
+                    }
                 }
 
                 if (disp == null)

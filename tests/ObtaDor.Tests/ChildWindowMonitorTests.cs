@@ -93,6 +93,21 @@ namespace ObtaDor.Tests
         }
 
         [Fact]
+        public void ChildHiddenBeforeRegistrationIsNotAddedWhenShown()
+        {
+            var hidden = CreateChild(false);
+            var shown = CreateChild();
+            _monitor.RegisterWindowToMonitor(_parent.ToInt32(), Handler);
+
+            _desktop.ShowWindow(hidden, true);
+            _desktop.ShowWindow(shown, false);
+            Wait.Until(() => Count(ChildWindowStateChangeType.ChildWindowRemoved, shown) == 1);
+            _desktop.ShowWindow(shown, true);
+            Wait.Until(() => Count(ChildWindowStateChangeType.ChildWindowAdded, shown) == 2);
+            Assert.Equal(0, Count(ChildWindowStateChangeType.ChildWindowAdded, hidden));
+        }
+
+        [Fact]
         public void EachRegistrationIsCalledAndUnregisterRemovesAll()
         {
             _monitor.RegisterWindowToMonitor(_parent.ToInt32(), Handler);
