@@ -31,8 +31,8 @@ namespace ObtaDor
         }
 
         private System.IntPtr m_hWndAttached = System.IntPtr.Zero;
-        private bool m_bAttechedWindowIsIconic = false;
-        private bool m_bAttechedWindowIsMaximized = false;
+        private bool m_bAttachedWindowIsIconic = false;
+        private bool m_bAttachedWindowIsMaximized = false;
         private Rect m_attachedWindowRect = new Rect(0, 0, 0, 0);
         private readonly INativeInterop _nativeInterop;
 
@@ -51,10 +51,10 @@ namespace ObtaDor
                     m_attachedWindowRect = NativeInteropHelpers.GetWindowRectEx(m_hWndAttached, _nativeInterop);
 
                     // Get whether the attached window is minimized or not.
-                    m_bAttechedWindowIsIconic = _nativeInterop.IsIconic(m_hWndAttached) || !_nativeInterop.IsWindowVisible(m_hWndAttached);
+                    m_bAttachedWindowIsIconic = _nativeInterop.IsIconic(m_hWndAttached) || !_nativeInterop.IsWindowVisible(m_hWndAttached);
 
                     // Get whether the attached window is maximized or not.
-                    m_bAttechedWindowIsMaximized = _nativeInterop.IsZoomed(m_hWndAttached);
+                    m_bAttachedWindowIsMaximized = _nativeInterop.IsZoomed(m_hWndAttached);
                 }
             }
         }
@@ -71,8 +71,8 @@ namespace ObtaDor
                 {
                     LocationAndZOrderUpdate(this, new LocationAndZOrderUpdateEventArgs(
                                                                         m_attachedWindowRect, 
-                                                                        m_bAttechedWindowIsIconic,
-                                                                        m_bAttechedWindowIsMaximized,
+                                                                        m_bAttachedWindowIsIconic,
+                                                                        m_bAttachedWindowIsMaximized,
                                                                         bLocationChange));
                 }
             }

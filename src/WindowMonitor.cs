@@ -586,14 +586,14 @@ namespace ObtaDor
 
             if (wnd != null)
             {
-                bool forceSkip;
-                bool forceNB;
-                bool forceIWB;
-                Type ovlType = _overlayController.GetTypeForOverlay(hWnd, out forceSkip, out forceNB, out forceIWB);
-                // The window is skipped if its overlay type is NullOverlay or forceSkip is set. A
-                // null overlay type never causes a skip. _overlayController must be set, which
+                bool isClosed;
+                bool isDisabled;
+                bool isNonTransparent;
+                Type ovlType = _overlayController.GetTypeForOverlay(hWnd, out isClosed, out isDisabled, out isNonTransparent);
+                // The window is skipped if its overlay type is NullOverlay or its overlay is closed.
+                // A null overlay type never causes a skip. _overlayController must be set, which
                 // Start does.
-                wnd.Evaluate(hwndAfter, ovlType != null && (ovlType == typeof(NullOverlay) || forceSkip), forceNB, forceIWB);
+                wnd.Evaluate(hwndAfter, ovlType != null && (ovlType == typeof(NullOverlay) || isClosed), isDisabled, isNonTransparent);
                 _inProgressWindowList.Add(wnd);
             }
 
@@ -896,11 +896,11 @@ namespace ObtaDor
 
                     // The list is in z-order, so First gives the topmost full-screen tool window
                     // on this display. None found clears the stored handle.
-                    var fulLScreenWindows = _inProgressWindowList.Where(x => x.IsFullScreenToolWindow && x.OnDisplay(rcDisplay));
+                    var fullScreenWindows = _inProgressWindowList.Where(x => x.IsFullScreenToolWindow && x.OnDisplay(rcDisplay));
 
-                    if ((fulLScreenWindows != null) && (fulLScreenWindows.Count() > 0))
+                    if ((fullScreenWindows != null) && (fullScreenWindows.Count() > 0))
                     {
-                        disp.FullScreenToolWindow = fulLScreenWindows.First().HWND;
+                        disp.FullScreenToolWindow = fullScreenWindows.First().HWND;
                     }
                     else
                     {
