@@ -237,8 +237,7 @@ namespace ObtaDor
         }
         else if (settingValue is int && (int)settingValue != hash)
         {
-            UTAPI.Event eventStr = new UTAPI.Event(UTEnum.Events.SMART_INK_APP_INFO, UTEnum.Methods.SMART_INK_PERSONAL_NULL_OVERLAY);
-            eventStr.log();
+            new UTAPI.Event(UTEnum.Events.SMART_INK_APP_INFO, UTEnum.Methods.SMART_INK_PERSONAL_NULL_OVERLAY).log();
             Settings.SetSetting(null, NULL_OVERLAY_CONFIG, hash, false, null);
         }
     }

@@ -163,7 +163,7 @@ namespace ObtaDor
                 // detaches before it removes the entry.
                 if (_trackedWindows.ContainsValue(data))
                 {
-                    if (((IntPtr)data.WndAttached).ToInt32() != 0)
+                    if (data.WndAttached.ToInt32() != 0)
                     {
                         data.IsTrackingIE = false;
                     }
