@@ -68,7 +68,7 @@ namespace ObtaDor
             public int ExtraInfo;
         }
         #endregion Constants
-    }//HopkConsts
+    }//HookConsts
 
     internal static class NativeMethods
     {

@@ -213,7 +213,7 @@ namespace ObtaDor
                                                                  m_delObjectLocation, 0, 0,
                                                                  2u);
 
-            //Subscribe for system foregorund notifications
+            //Subscribe for system foreground notifications
             m_hHookSystemForeground = _nativeInterop.SetWinEventHook(NativeInteropDefinitions.EVENT_SYSTEM_FOREGROUND,
                                                                     NativeInteropDefinitions.EVENT_SYSTEM_FOREGROUND,
                                                                     IntPtr.Zero,
